@@ -1654,7 +1654,7 @@ public partial class MainWindow : Window
         // !IsLoaded skips events fired while the XAML is being built.
         if (_carregandoPreferencias || !IsLoaded) return;
         _config.AcaoAoAbrirJogo = Valor(ComboAoAbrirJogo, AcaoAoAbrirJogo.VoltarMinimizado);
-        _log.Info("Ao abrir o jogo: " + _config.AoAbrirJogo + ".");
+        _log.Info("Ao abrir o jogo: " + _config.AcaoAoAbrirJogo + ".");
         SalvarEmail();
     }
 
