@@ -13,7 +13,7 @@ public class ArquivoSessaoTestes
     private static readonly DateTimeOffset Agora = new(2026, 1, 1, 0, 0, 0, TimeSpan.Zero);
 
     [Fact]
-    public void Sessao_salva_volta_protegida_e_some_ao_apagar()
+    public void SessaoSalvaVoltaProtegidaESomeAoApagar()
     {
         using var pasta = new PastaTemporaria();
         var caminho = pasta.Em("nova", "sessao.dat");
@@ -30,7 +30,7 @@ public class ArquivoSessaoTestes
     }
 
     [Fact]
-    public void Sessao_vencida_ou_ilegivel_e_apagada()
+    public void SessaoVencidaOuIlegivelEApagada()
     {
         using var pasta = new PastaTemporaria();
         var caminho = pasta.Em("sessao.dat");

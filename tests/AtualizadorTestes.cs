@@ -106,4 +106,17 @@ public class AtualizadorTestes
         // Failed tries take their bytes back.
         Assert.All(progresso, p => Assert.InRange(p.BytesFeitos, 0, p.BytesTotal));
     }
+
+    [Fact]
+    public async Task DownloadCanceladoNaoRepeteNemDeixaArquivo()
+    {
+        using var t = new PastaTemporaria();
+        using var cancelar = new CancellationTokenSource();
+        var (atualizador, servidor) = Criar(t, () => { cancelar.Cancel(); return null; });
+        var pasta = t.Em("Draledor");
+        var verificacao = await atualizador.Verificar(pasta, Versao("1.0", "jogo.exe"), false, new Relatorios(), default);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => atualizador.Aplicar(pasta, verificacao, new Relatorios(), cancelar.Token));
+        Assert.Single(servidor.Pedidos);
+        Assert.Equal([Path.Combine(pasta, PastaJogo.Marca)], PastaJogo.ListarArquivos(pasta));
+    }
 }

@@ -12,7 +12,7 @@ public class ClienteApiTestes
         new(ManipuladorFalso.Cliente(responder), PastaTemporaria.Enderecos, new Registro(Path.Combine(Path.GetTempPath(), "dranodex-teste.log")));
 
     [Fact]
-    public async Task Entrar_envia_os_campos_e_le_ticket_e_sessao()
+    public async Task EntrarEnviaOsCamposELeTicketESessao()
     {
         string? corpo = null, caminho = null;
         var api = Api(p =>
@@ -37,7 +37,7 @@ public class ClienteApiTestes
     [InlineData(false, 0, "", null, "")]   // falha de rede
     [InlineData(false, -1, "", null, "")]  // tempo esgotado (TaskCanceledException sem ct cancelado)
     [InlineData(true, 401, "{}", null, "S")]
-    public async Task Entrada_recusada_diz_o_motivo(bool comSessao, int codigo, string json, string? erro, string marcas)
+    public async Task EntradaRecusadaDizOMotivo(bool comSessao, int codigo, string json, string? erro, string marcas)
     {
         var api = Api(p => codigo switch
         {
@@ -59,7 +59,7 @@ public class ClienteApiTestes
     }
 
     [Fact]
-    public async Task Manifesto_que_nao_mudou_vem_sem_lista()
+    public async Task ManifestoQueNaoMudouVemSemLista()
     {
         var api = Api(p =>
         {
@@ -81,7 +81,7 @@ public class ClienteApiTestes
     }
 
     [Fact]
-    public async Task Manifesto_invalido_lista_todos_os_problemas()
+    public async Task ManifestoInvalidoListaTodosOsProblemas()
     {
         var api = Api(_ => ManipuladorFalso.Json(HttpStatusCode.OK,
             """{"versao":"","executavel":"a.exe","arquivos":[{"caminho":"../fora","tamanho":1,"sha256":"x"},{"caminho":"b","tamanho":-1,"sha256":"x"}]}"""));
@@ -90,7 +90,21 @@ public class ClienteApiTestes
     }
 
     [Fact]
-    public async Task Novidades_fixadas_primeiro_depois_as_mais_novas()
+    public async Task ContaCriadaOuRecusadaTrazAMensagemESairSemRedeNaoLanca()
+    {
+        var api = Api(p => p.RequestUri!.AbsolutePath switch
+        {
+            "/api/contas" => ManipuladorFalso.Json(HttpStatusCode.Created, """{"mensagem":"Confira seu e-mail."}"""),
+            "/api/contas/reenviar" => ManipuladorFalso.Json(HttpStatusCode.Unauthorized, """{"erro":"Senha errada."}"""),
+            _ => throw new HttpRequestException("sem rede"),
+        });
+        Assert.Equal(new ResultadoConta(true, "Confira seu e-mail."), await api.CriarConta("a@b.c", "0123456789", true, true, default));
+        Assert.Equal(new ResultadoConta(false, "Senha errada."), await api.ReenviarVerificacao("a@b.c", "x", 1, default));
+        await api.Sair("s1", default);
+    }
+
+    [Fact]
+    public async Task NovidadesFixadasPrimeiroDepoisAsMaisNovas()
     {
         var api = Api(_ => ManipuladorFalso.Json(HttpStatusCode.OK, """
             [{"titulo":"velha","data":"2024-01-01T00:00:00Z"},{"titulo":"nova","data":"2025-01-01T00:00:00Z"},
