@@ -5,7 +5,8 @@ namespace DranoDex.Nucleo;
 /// <summary>Baixa um arquivo do jogo, conferindo tamanho e SHA-256, com algumas novas tentativas.</summary>
 public sealed class Baixador(HttpClient http, EnderecosServidor enderecos, IReadOnlyList<TimeSpan>? esperas, Registro log)
 {
-    private readonly IReadOnlyList<TimeSpan> _esperas = esperas ?? [TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(3), TimeSpan.FromSeconds(10)];
+    internal static readonly IReadOnlyList<TimeSpan> EsperasPadrao = [TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(3), TimeSpan.FromSeconds(10)];
+    private readonly IReadOnlyList<TimeSpan> _esperas = esperas ?? EsperasPadrao;
 
     /// <summary>
     /// Grava o arquivo em destino. recebidos recebe a diferença de bytes (negativa quando uma

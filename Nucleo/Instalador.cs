@@ -100,7 +100,8 @@ public sealed class Instalador(CaminhosLauncher caminhos, Registro log, IAtalhos
         catch (Exception erro) { log.Erro(nome + " não foi aplicado", erro); }
     }
 
-    private static long? Livre(string pasta)
+    /// <summary>Bytes livres no disco da pasta (pela pasta acima mais próxima que existe), ou null.</summary>
+    internal static long? Livre(string pasta)
     {
         try
         {

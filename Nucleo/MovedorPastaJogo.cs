@@ -8,14 +8,12 @@ public static class MovedorPastaJogo
     {
         var de = CaminhoSeguro.NormalizarPasta(origem);
         var para = CaminhoSeguro.NormalizarPasta(destino);
-        if (Dentro(para, de) || Dentro(de, para))
+        if (PastaJogo.Dentro(para, de) || PastaJogo.Dentro(de, para))
             return "A pasta nova não pode ficar dentro da pasta atual do jogo, nem o contrário.";
         if (PastaJogo.Avaliar(destino, caminhos) is { } problema) return problema;
         if (MesmoVolume(de, para)) return null;
         var necessario = PastaJogo.ListarArquivos(de).Sum(f => new FileInfo(f).Length);
-        long livre;
-        try { livre = new DriveInfo(Path.GetPathRoot(para)!).AvailableFreeSpace; }
-        catch (Exception erro) when (erro is ArgumentException or IOException) { return null; }   // unknown space fits
+        if (Instalador.Livre(para) is not { } livre) return null;   // unknown space fits
         return livre < necessario
             ? $"Não há espaço suficiente no disco de destino: são necessários {Formatos.Bytes(necessario)} e há {Formatos.Bytes(livre)} livres."
             : null;
@@ -31,7 +29,7 @@ public static class MovedorPastaJogo
     {
         origem = CaminhoSeguro.NormalizarPasta(origem);
         destino = CaminhoSeguro.NormalizarPasta(destino);
-        esperas ??= [TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(3), TimeSpan.FromSeconds(10)];
+        esperas ??= Baixador.EsperasPadrao;
         if (Directory.Exists(destino) && !Directory.EnumerateFileSystemEntries(destino).Any()) Directory.Delete(destino);
         // A destination that already holds an install (with the mark) is merged by copying.
         if (!manterOrigem && MesmoVolume(origem, destino) && !Directory.Exists(destino))
@@ -117,8 +115,4 @@ public static class MovedorPastaJogo
 
     private static bool MesmoVolume(string a, string b) =>
         string.Equals(Path.GetPathRoot(a), Path.GetPathRoot(b), StringComparison.OrdinalIgnoreCase);
-
-    private static bool Dentro(string pasta, string pai) =>
-        string.Equals(pasta, pai, StringComparison.OrdinalIgnoreCase)
-        || pasta.StartsWith(pai + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
 }

@@ -48,7 +48,8 @@ public static class PastaJogo
         ? Directory.EnumerateFiles(pasta, "*", SearchOption.AllDirectories).ToList()
         : [];
 
-    private static bool Dentro(string pasta, string pai) =>
+    /// <summary>pasta é pai ou fica dentro dele (caminhos já normalizados).</summary>
+    internal static bool Dentro(string pasta, string pai) =>
         string.Equals(pasta, pai, StringComparison.OrdinalIgnoreCase)
         || pasta.StartsWith(pai + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
 
