@@ -18,8 +18,12 @@ public static class PastaJogo
             return "Não dá para instalar na raiz do disco. Escolha uma pasta.";
         if (PastasDoSistema().Any(s => Dentro(completa, s)))
             return "Essa é uma pasta do sistema. Escolha outra.";
-        if (Directory.Exists(completa) && !TemMarca(completa) && Directory.EnumerateFileSystemEntries(completa).Any())
-            return "Essa pasta já tem outros arquivos. Escolha uma pasta vazia ou uma nova.";
+        try
+        {
+            if (Directory.Exists(completa) && !TemMarca(completa) && Directory.EnumerateFileSystemEntries(completa).Any())
+                return "Essa pasta já tem outros arquivos. Escolha uma pasta vazia ou uma nova.";
+        }
+        catch (UnauthorizedAccessException) { return "Sem acesso a essa pasta. Escolha outra."; }
         return null;
     }
 
@@ -27,7 +31,10 @@ public static class PastaJogo
     public static string AjustarEscolha(string escolhida)
     {
         var pasta = CaminhoSeguro.NormalizarPasta(escolhida);
-        var vazia = Directory.Exists(pasta) && !Directory.EnumerateFileSystemEntries(pasta).Any();
+        bool vazia;
+        // A folder that can't be listed is returned as it is, for Avaliar to refuse.
+        try { vazia = Directory.Exists(pasta) && !Directory.EnumerateFileSystemEntries(pasta).Any(); }
+        catch (UnauthorizedAccessException) { return pasta; }
         if (string.Equals(Path.GetFileName(pasta), NomePadrao, StringComparison.OrdinalIgnoreCase) || TemMarca(pasta) || vazia)
             return pasta;
         return Path.Combine(pasta, NomePadrao);

@@ -23,7 +23,9 @@ public static class IntegracaoWindows
     {
         var comando = $"Wait-Process -Id {Environment.ProcessId} -ErrorAction SilentlyContinue; " +
                       $"Remove-Item -LiteralPath '{pasta.Replace("'", "''")}' -Recurse -Force";
-        var info = new ProcessStartInfo("powershell.exe") { UseShellExecute = false, CreateNoWindow = true };
+        var info = new ProcessStartInfo("powershell.exe") { UseShellExecute = false, CreateNoWindow = true,
+            // Windows keeps a process's current folder, so it must not be the one being removed.
+            WorkingDirectory = Path.GetTempPath() };
         foreach (var argumento in new[] { "-NoProfile", "-NonInteractive", "-WindowStyle", "Hidden", "-Command", comando })
             info.ArgumentList.Add(argumento);
         try { Process.Start(info)?.Dispose(); }
