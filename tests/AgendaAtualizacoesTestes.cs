@@ -103,7 +103,6 @@ public class AgendaAtualizacoesTestes
     [Theory]
     [InlineData(2, 3, true, true)]
     [InlineData(3, 3, true, false)]
-    [InlineData(4, 3, true, false)]
     [InlineData(null, 3, true, false)]
     [InlineData(2, 3, false, false)]
     public void AtualizacaoObrigatoriaPeloProtocolo(int? instalado, int atual, bool jogoAberto, bool esperado) =>

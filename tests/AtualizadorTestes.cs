@@ -61,7 +61,9 @@ public class AtualizadorTestes
         var hora = File.GetLastWriteTimeUtc(a);
         File.WriteAllText(a, "XXXXXXXX");   // same size and time
         File.SetLastWriteTimeUtc(a, hora);
-        File.WriteAllText(Path.Combine(pasta, "b.dat"), "YYYYYYYY");
+        var b = Path.Combine(pasta, "b.dat");
+        File.WriteAllText(b, "YYYYYYYY");
+        File.SetLastWriteTimeUtc(b, hora.AddMinutes(1));   // coarse file times may not move by themselves
 
         foreach (var (forcar, achados) in new[] { (false, "b.dat"), (true, "a.dat b.dat") })
             Assert.Equal(achados, string.Join(' ', (await atualizador.Verificar(pasta, m, forcar, new Relatorios(), default)).Plano.Baixar.Select(f => f.Caminho)));

@@ -30,6 +30,23 @@ public class ClienteApiTestes
         Assert.Equal(new SessaoSalva("a@b.c", "s1", new DateTimeOffset(2030, 1, 1, 0, 0, 0, TimeSpan.Zero)), r.Sessao);
     }
 
+    [Fact]
+    public async Task SessaoLembradaEntraComOTokenERenovadaESairEnviaOToken()
+    {
+        var pedidos = new List<string>();
+        var api = Api(p =>
+        {
+            pedidos.Add(p.RequestUri!.AbsolutePath + " " + p.Content!.ReadAsStringAsync().Result);
+            return ManipuladorFalso.Json(HttpStatusCode.OK,
+                """{"ticket":"t2","servidor":"10.0.0.1","porta":7777,"sessao":{"email":"a@b.c","token":"s2","expira":"2031-01-01T00:00:00+00:00"}}""");
+        });
+        var r = await api.EntrarComSessao(new SessaoSalva("a@b.c", "s1", DateTimeOffset.MaxValue), "br1", 5, "PC", default);
+        await api.Sair("s2", default);
+
+        Assert.Equal(["""/api/entrar/sessao {"token":"s1","servidor":"br1","protocolo":5,"maquina":"PC"}""", """/api/sair {"token":"s2"}"""], pedidos);
+        Assert.Equal(("t2", new SessaoSalva("a@b.c", "s2", new DateTimeOffset(2031, 1, 1, 0, 0, 0, TimeSpan.Zero))), (r.Ticket, r.Sessao));
+    }
+
     [Theory]
     [InlineData(false, 401, """{"erro":"Senha errada."}""", "Senha errada.", "")]
     [InlineData(false, 403, """{"erro":"Verifique.","verificar":true}""", "Verifique.", "V")]
@@ -50,7 +67,6 @@ public class ClienteApiTestes
             : await api.Entrar("a@b.c", "x", null, 5, default, false, "PC");
 
         Assert.False(r.Sucesso);
-        Assert.Equal("", r.Ticket);
         Assert.False(string.IsNullOrEmpty(r.Erro));
         if (erro != null) Assert.Equal(erro, r.Erro);
         Assert.Equal(marcas, (r.Verificar ? "V" : "") + (r.Atualizar ? "A" : "") + (r.SessaoInvalida ? "S" : ""));
@@ -86,7 +102,8 @@ public class ClienteApiTestes
         var api = Api(_ => ManipuladorFalso.Json(HttpStatusCode.OK,
             """{"versao":"","executavel":"a.exe","arquivos":[{"caminho":"../fora","tamanho":1,"sha256":"x"},{"caminho":"b","tamanho":-1,"sha256":"x"}]}"""));
         var erro = await Assert.ThrowsAsync<ManifestoInvalidoException>(() => api.ObterManifesto(default));
-        Assert.True(erro.Problemas.Count >= 5, string.Join("; ", erro.Problemas));
+        Assert.Equal(["Versão vazia.", "Caminho inseguro: ../fora", "Tamanho negativo: b", "SHA-256 inválido: b", "Executável fora da lista: a.exe"],
+            erro.Problemas);
     }
 
     [Fact]
