@@ -73,11 +73,9 @@ public sealed class Atualizador(CaminhosLauncher caminhos, Baixador baixador, Re
                 var destino = CaminhoSeguro.ResolverDentro(pasta, arquivo.Caminho);
                 var temporario = destino + ".baixando";
                 Directory.CreateDirectory(Path.GetDirectoryName(destino)!);
-                try
-                {
-                    await baixador.Baixar(verificacao.Manifesto.Versao, arquivo, temporario, n => { feitos += n; Relatar(); }, ct);
-                    File.Move(temporario, destino, true);
-                }
+                // Baixar deletes its own file when it fails; only a failed move leaves it here.
+                await baixador.Baixar(verificacao.Manifesto.Versao, arquivo, temporario, n => { feitos += n; Relatar(); }, ct);
+                try { File.Move(temporario, destino, true); }
                 catch
                 {
                     try { File.Delete(temporario); } catch (IOException) { }

@@ -30,7 +30,7 @@ public static class MovedorPastaJogo
         origem = CaminhoSeguro.NormalizarPasta(origem);
         destino = CaminhoSeguro.NormalizarPasta(destino);
         esperas ??= Baixador.EsperasPadrao;
-        if (Directory.Exists(destino) && !Directory.EnumerateFileSystemEntries(destino).Any()) Directory.Delete(destino);
+        if (PastaJogo.Vazia(destino)) Directory.Delete(destino);
         // A destination that already holds an install (with the mark) is merged by copying.
         if (!manterOrigem && MesmoVolume(origem, destino) && !Directory.Exists(destino))
         {

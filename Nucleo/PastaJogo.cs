@@ -33,7 +33,7 @@ public static class PastaJogo
         var pasta = CaminhoSeguro.NormalizarPasta(escolhida);
         bool vazia;
         // A folder that can't be listed is returned as it is, for Avaliar to refuse.
-        try { vazia = Directory.Exists(pasta) && !Directory.EnumerateFileSystemEntries(pasta).Any(); }
+        try { vazia = Vazia(pasta); }
         catch (UnauthorizedAccessException) { return pasta; }
         if (string.Equals(Path.GetFileName(pasta), NomePadrao, StringComparison.OrdinalIgnoreCase) || TemMarca(pasta) || vazia)
             return pasta;
@@ -54,6 +54,8 @@ public static class PastaJogo
     public static List<string> ListarArquivos(string pasta) => Directory.Exists(pasta)
         ? Directory.EnumerateFiles(pasta, "*", SearchOption.AllDirectories).ToList()
         : [];
+
+    internal static bool Vazia(string pasta) => Directory.Exists(pasta) && !Directory.EnumerateFileSystemEntries(pasta).Any();
 
     /// <summary>pasta é pai ou fica dentro dele (caminhos já normalizados).</summary>
     internal static bool Dentro(string pasta, string pai) =>
