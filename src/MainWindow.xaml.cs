@@ -953,8 +953,8 @@ public partial class MainWindow : Window
     private async Task EncerrarSessaoNoServidor(SessaoSalva sessao)
     {
         using var limite = CancellationTokenSource.CreateLinkedTokenSource(_fechando.Token);
-        // Eight seconds at most, also cut short when the window closes. Only a timeout or
-        // cancellation becomes a warning; other errors reach the caller.
+        // Eight seconds at most, also cut short when the window closes. A timeout or cancellation
+        // becomes a warning here; Sair already turns a network failure into one.
         limite.CancelAfter(TimeSpan.FromSeconds(8));
         try { await _api.Sair(sessao.Token, limite.Token); }
         catch (OperationCanceledException)
