@@ -34,10 +34,10 @@ public partial class JanelaInstalacao : Window
         InitializeComponent();
         _enderecos = EnderecosServidor.De(config, _log);
 
-        string? escolhida = PastaJogo.Avaliar(config.PastaJogo, _caminhos);
+        string? problema = PastaJogo.Avaliar(config.PastaJogo, _caminhos);
         // Avaliar returns a problem text or null. Null means the saved folder passed and is kept;
         // any problem falls back to the default folder.
-        _pasta = escolhida == null ? config.PastaJogo : _caminhos.PastaJogoPadrao;
+        _pasta = problema == null ? config.PastaJogo : _caminhos.PastaJogoPadrao;
         CampoPasta.Text = _pasta;
 
         TextoVersao.Text = Textos.Rodape(App.VersaoLauncher);
@@ -95,13 +95,13 @@ public partial class JanelaInstalacao : Window
     /// </summary>
     private void AtualizarEstado()
     {
-        Espaco aviso = _instalador.CalcularEspaco(_pasta, _necessario);
-        TextoEspaco.Text = Textos.EspacoTexto(aviso.Necessario, aviso.Livre);
-        TextoEspaco.Foreground = (Brush)FindResource(aviso.Cabe ? "TextoSec" : "Erro");
+        Espaco espaco = _instalador.CalcularEspaco(_pasta, _necessario);
+        TextoEspaco.Text = Textos.EspacoTexto(espaco.Necessario, espaco.Livre);
+        TextoEspaco.Foreground = (Brush)FindResource(espaco.Cabe ? "TextoSec" : "Erro");
 
         // A lack of space takes precedence. A message is cleared only when the folder is also
         // valid, so a folder problem is never erased here.
-        if (!aviso.Cabe)
+        if (!espaco.Cabe)
         {
             MostrarMensagem("Não há espaço livre suficiente nesse disco. Escolha outra pasta.", true);
         }
@@ -113,7 +113,7 @@ public partial class JanelaInstalacao : Window
 
         // All three conditions are required. IsChecked is a nullable bool, and "== true" treats
         // the indeterminate state as unchecked.
-        BotaoInstalar.IsEnabled = _pastaOk && aviso.Cabe && CaixaTermos.IsChecked == true;
+        BotaoInstalar.IsEnabled = _pastaOk && espaco.Cabe && CaixaTermos.IsChecked == true;
     }
 
     // ------------------------------------------------------------ pasta
@@ -201,12 +201,12 @@ public partial class JanelaInstalacao : Window
         string executavel;
         try
         {
-            (int altura, int escala) = MonitorWindows.Nativa();
+            (int largura, int altura) = MonitorWindows.Nativa();
             executavel = _instalador.Instalar(
                 escolhas,
                 App.ExeAtual,
                 App.EhPublicado,
-                new ArquivoConfigJogo(_caminhos.ConfigJogo, altura, escala),
+                new ArquivoConfigJogo(_caminhos.ConfigJogo, largura, altura),
                 _necessario);
         }
         catch (Exception ex)

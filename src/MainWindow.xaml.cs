@@ -521,11 +521,11 @@ public partial class MainWindow : Window
         // Depois de uma desinstalação não há para onde escrever: o launcher.json
         // só sumiria de novo. Salvar aqui re-criaria a pasta que o
         // RemoverDepoisDeFechar apaga em seguida.
-        if (!_desinstalado) SalvarEmail();
+        if (!_desinstalado) SalvarConfigLauncher();
         _monitor.Dispose();
     }
 
-    private void SalvarEmail()
+    private void SalvarConfigLauncher()
     {
         // A senha NUNCA entra aqui.
         try
@@ -618,7 +618,7 @@ public partial class MainWindow : Window
         if (ListaServidores.SelectedItem is ItemServidor s && s.Id != _config.ServidorId)
         {
             _config.ServidorId = s.Id;
-            SalvarEmail();
+            SalvarConfigLauncher();
         }
         AtualizarBotoes();
     }
@@ -858,7 +858,7 @@ public partial class MainWindow : Window
             }
 
             GuardarSessao(r.Sessao, usouSessao: sessaoAtiva != null, lembrar);
-            SalvarEmail();
+            SalvarConfigLauncher();
             jogo = AbrirJogo(r);
         });
 
@@ -1173,9 +1173,9 @@ public partial class MainWindow : Window
     {
         // True means the chosen server accepts play, or none is chosen. A null selection does not
         // lock JOGAR.
-        var servidorCheio = ServidorEscolhido is not { PodeJogar: false };
-        ServidorBloqueado.Visibility = servidorCheio || _servidores.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
-        BotaoJogar.IsEnabled = !_ocupado && !_jogoAberto && !_contaOcupada && !_modoCriar && servidorCheio;
+        var servidorDisponivel = ServidorEscolhido is not { PodeJogar: false };
+        ServidorBloqueado.Visibility = servidorDisponivel || _servidores.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
+        BotaoJogar.IsEnabled = !_ocupado && !_jogoAberto && !_contaOcupada && !_modoCriar && servidorDisponivel;
         BotaoJogar.Content = _baixandoJogo ? "ATUALIZANDO..." : "JOGAR";
         if (_baixandoJogo) BotaoJogar.FontSize = 17;
         else BotaoJogar.ClearValue(System.Windows.Controls.Control.FontSizeProperty);
@@ -1621,7 +1621,7 @@ public partial class MainWindow : Window
             // This runs only after a successful move, or when downloading again. A failed or
             // cancelled move keeps the old folder.
             _config.PastaJogo = nova;
-            SalvarEmail();
+            SalvarConfigLauncher();
             CampoPasta.Text = nova;
             _log.Info($"Pasta do jogo alterada para {nova} ({(mover ? "arquivos movidos" : "baixar de novo")}).");
 
@@ -1655,7 +1655,7 @@ public partial class MainWindow : Window
         if (_carregandoPreferencias || !IsLoaded) return;
         _config.AcaoAoAbrirJogo = Valor(ComboAoAbrirJogo, AcaoAoAbrirJogo.VoltarMinimizado);
         _log.Info("Ao abrir o jogo: " + _config.AcaoAoAbrirJogo + ".");
-        SalvarEmail();
+        SalvarConfigLauncher();
     }
 
     private void Preferencia_Mudou(object sender, RoutedEventArgs e)
@@ -1666,7 +1666,7 @@ public partial class MainWindow : Window
         _config.AtalhoMenuIniciar = PrefMenu.IsChecked == true;
         _config.IniciarComWindows = PrefWindows.IsChecked == true;
         _instalador.AplicarPreferencias(_config, App.ExeAtual);
-        SalvarEmail();
+        SalvarConfigLauncher();
     }
 
     // -------------------------------------------------------------------
