@@ -18,7 +18,7 @@ public partial class JanelaInstalacao : Window
     private readonly Registro _log = App.Log;
     private readonly CaminhosLauncher _caminhos = App.Caminhos;
     private readonly EnderecosServidor _enderecos;
-    private readonly HttpClient _http = App.CriarHttp(System.TimeSpan.FromSeconds(15));
+    private readonly HttpClient _http = App.CriarHttp(TimeSpan.FromSeconds(15));
     private readonly Instalador _instalador = IntegracaoWindows.NovoInstalador();
 
     private string _pasta;

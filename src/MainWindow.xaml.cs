@@ -308,9 +308,8 @@ public partial class MainWindow : Window
     {
         try
         {
-            var novo = await new AutoAtualizacao(_httpArquivos, _enderecos, _caminhos, _log)
+            return await new AutoAtualizacao(_httpArquivos, _enderecos, _caminhos, _log)
                 .ProcurarVersaoNova(App.ExeAtual, _fechando.Token);
-            return novo;
         }
         catch (Exception erro) when (erro is not OperationCanceledException || !_fechando.IsCancellationRequested)
         {
@@ -1334,7 +1333,7 @@ public partial class MainWindow : Window
         PreencherCombos();
         MostrarConfigJogo(_configJogo.Ler(_log));
         MensagemConfig.Text = "Valem na próxima vez que o jogo abrir.";
-        MensagemConfig.Foreground = (System.Windows.Media.Brush)FindResource("TextoSec");
+        MensagemConfig.Foreground = (Brush)FindResource("TextoSec");
         CampoPasta.Text = Pasta;
         CarregarPreferencias();
         MensagemPasta.Visibility = Visibility.Collapsed;
@@ -1643,7 +1642,7 @@ public partial class MainWindow : Window
         PrefWindows.IsChecked = _config.IniciarComWindows;
         var combo = ComboAoAbrirJogo;
         if (combo.ItemsSource == null)
-            combo.ItemsSource = System.Enum.GetValues<AcaoAoAbrirJogo>()
+            combo.ItemsSource = Enum.GetValues<AcaoAoAbrirJogo>()
                 .Select(a => Item(Textos.NomeAcaoAoAbrirJogo(a), a)).ToList();
         Escolher(ComboAoAbrirJogo, _config.AcaoAoAbrirJogo);
         _carregandoPreferencias = false;
